@@ -1,16 +1,4 @@
 namespace RenbeTor.Updater {
-    /// <summary>
-    /// Notifes a change in update flow
-    /// </summary>
-    /// <param name="args">callback argument</param>
-    public delegate void UpdateNotificationEventHandler(object sender, UpdateMessageNotificationEventArgs args);
-
-    /// <summary>
-    /// Notifies in posotive percentual changes of the update state.
-    /// </summary>
-    /// <param name="args">call back argument</param>
-    public delegate void UpdateProgressChangedEventHandler(object sender, UpdateProgressChangedEventArgs args);
-
     public enum Results {
         /// <summary>
         /// Undefined comes first so a default or unassigned Results value is Undefined, not OK.
