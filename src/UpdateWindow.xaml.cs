@@ -66,7 +66,7 @@ namespace RenbeTor.Updater
                         }
                         if (option.Equals(Updater.ParameterPrefix_Version))
                         {
-                            Updater.LocalVersionInfo = new Version(split[1]);
+                            LocalVersion = new Version(split[1]);
                         }
                     }
                 }
