@@ -538,6 +538,10 @@ namespace RenbeTor.Updater
                         {
                             p.WaitForExit();
                         }
+                        else
+                        {
+                            return Results.CouldNotKillSF;
+                        }
                     }
                 }
                 return Results.OK;
