@@ -619,9 +619,10 @@ namespace RenbeTor.Updater
 
         private static WebResponse GetResponse(Uri url, string method)
         {
-            var request = WebRequest.Create(url) as HttpWebRequest;
+            var request = WebRequest.Create(url);
             request.Method = method;
-            request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/55.0.2883.87 Safari/537.36";
+            if (request is HttpWebRequest)
+                (request as HttpWebRequest).UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/55.0.2883.87 Safari/537.36";
 
             try
             {                
