@@ -325,7 +325,8 @@ namespace RenbeTor.Updater
                 if (!CheckIfFileExists(uri))
                     return Results.CannotGetUpdateFile;
                 
-                if (GetFileLength(uri) == GetFileLength(TempDir + RemoteUpdateFileName))
+                var remoteFileLength = GetFileLength(uri);
+                if (remoteFileLength >= 0 && remoteFileLength == GetFileLength(TempDir + RemoteUpdateFileName))
                     return Results.UpdateFileAlreadyDownloaded;
 
                 AsyncDownloadResult = Results.DownloadFileInProgress;                
@@ -593,7 +594,7 @@ namespace RenbeTor.Updater
             using(var response = GetResponse(uri, "HEAD"))
             {
                 long length = -1;
-                if(long.TryParse(response.Headers.Get("Content-Length"), out length))
+                if(response != null && long.TryParse(response.Headers.Get("Content-Length"), out length))
                 {
                     return length;
                 }
