@@ -363,7 +363,7 @@ namespace RenbeTor.Updater
                     var info = FileVersionInfo.GetVersionInfo(file);
                     
                     // check if file version info is related to RenbeTorwork
-                    if (info.OriginalFilename.Contains("RenbeTorApp"))
+                    if (info.OriginalFilename != null && info.OriginalFilename.Contains("RenbeTorApp"))
                     {
                         AppInfo = info;
                         return true;
