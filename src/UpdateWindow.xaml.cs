@@ -142,7 +142,7 @@ namespace RenbeTor.Updater
             ShowTotalMessage(string.Format(Properties.Resources.str_Steps, (int)args.CurrentStep + 1, args.TotalSteps));
 
             // first step running
-            if ((int)args.CurrentStep == 0)
+            if (args.CurrentStep == UpdateSteps.Start)
             {
                 btnStart.Dispatcher.BeginInvoke(new Action(() => btnStart.IsEnabled = false), null);
                 btnCancel.Dispatcher.BeginInvoke(new Action(() => btnCancel.IsEnabled = true), null);
