@@ -26,7 +26,7 @@ namespace RenbeTor.Updater.Tests
             server.Dispose();
         }
 
-        #region jobs
+        #region update flow
 
         [Fact]
         public void CheckEndsUpToDateOrNewerThanRemote()
@@ -83,7 +83,7 @@ namespace RenbeTor.Updater.Tests
 
         #endregion
 
-        #region rules
+        #region version, local app and sizes
 
         [Fact]
         public void MajorMinorAndRevisionDecideBeforeBuild()
